@@ -34,6 +34,12 @@ public sealed class Entry
     public System.Func<UnityEngine.GameObject?> Prefab = () => null;
 }
 
+/// <summary>A tab of the menu: five kinds of shop item, then valuables, cosmetic boxes and enemies.</summary>
+public enum Category { Upgrades, Guns, Melee, Medical, Utilities, Valuables, CosmeticBoxes, Enemies }
+
+/// <summary>What an Entry spawns, and so which Find method turns its Id back into a source object.</summary>
+public enum SpawnKind { Item, Valuable, Enemy, CosmeticBox }
+
 /// <summary>Enumerates spawnable prefabs from REPOLib and the game's own registries.</summary>
 public static class Catalog
 {

@@ -17,7 +17,7 @@ public static class SemiFunc
 {
     public enum itemType
     {
-        item_upgrade, item_upgrade_plus, gun_pistol, gun_shotgun, item_melee, item_health, item_crystal,
+        item_upgrade, item_upgrade_plus, gun_pistol, gun_shotgun, item_melee, item_health, item_crystal, tracker,
     }
 
     public static bool IsMasterClientOrSingleplayer() => !PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient;

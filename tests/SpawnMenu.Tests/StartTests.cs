@@ -11,15 +11,15 @@ public class StartTests
     [Fact]
     public void LoadingReadsTheSettingsAndAHurtOnTheHostShowsAsANumber()
     {
-        Level.Load();
-        Assert.Equal((false, true, true), Level.Read);
+        World.Load();
+        Assert.Equal((false, true, true), World.Read);
 
-        var enemy = Level.Enemy("Enemy - Slow", new Vector3(0f, 0f, 10f), viewId: 7);
-        Level.Second();
+        var enemy = World.Enemy("Enemy - Slow", new Vector3(0f, 0f, 10f), viewId: 7);
+        World.Second();
         enemy.Hurt(30, Vector3.up);
         Frame.Step();
 
-        Assert.Contains("-30", Level.Texts());
-        Assert.Contains("170/200", Level.Texts());
+        Assert.Contains("-30", World.Texts());
+        Assert.Contains("170/200", World.Texts());
     }
 }

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace SpawnMenu.Tests;
 
-static class Level
+static class World
 {
     static bool _loaded;
     /// <summary>The settings as the plugin read them, put back before each test.</summary>

@@ -43,6 +43,7 @@ public static class Monsters
     /// </summary>
     static readonly AccessTools.FieldRef<EnemyParent, Enemy> ParentEnemy = AccessTools.FieldRefAccess<EnemyParent, Enemy>("Enemy");
     static readonly AccessTools.FieldRef<EnemyParent, bool> Spawned = AccessTools.FieldRefAccess<EnemyParent, bool>("Spawned");
+    static readonly AccessTools.FieldRef<EnemyHealth, int> HpCurrent = AccessTools.FieldRefAccess<EnemyHealth, int>("healthCurrent");
     static readonly AccessTools.FieldRef<EnemyHealth, float> Resist = AccessTools.FieldRefAccess<EnemyHealth, float>("damageResistance");
     static readonly AccessTools.FieldRef<EnemyHealth, float> OverrideResistTimer = AccessTools.FieldRefAccess<EnemyHealth, float>("overrideDamageResistanceTimer");
 
@@ -150,13 +151,13 @@ public static class Monsters
         // Resistance is cleared, then the damage dealt is 100 times the current health, at least
         // 100. With no health component, or health already zero or below, the parent is despawned
         // instead.
-        if (health != null && health.health > 0)
+        if (health != null && HpCurrent(health) > 0)
         {
             // one that would not die to an ordinary hit, or is immune for a moment
             // after taking the first one
             Resist(health) = 0f;
             OverrideResistTimer(health) = 0f;
-            health.Hurt(Mathf.Max(health.health, 1) * 100, Vector3.up);
+            health.Hurt(Mathf.Max(HpCurrent(health), 1) * 100, Vector3.up);
         }
         else t.Parent.Despawn();
     }

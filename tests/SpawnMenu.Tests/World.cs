@@ -45,6 +45,7 @@ static class World
         Valuables.AllValuables.Clear();
         Enemies.AllEnemies.Clear();
         Catalog.ClearCache();
+        Frame.Step(2f); // a frame without a player: the HUD forgets the last level and its numbers run out
         Cursor.visible = false;
 
         var game = new GameObject("Game");

@@ -2,9 +2,9 @@
  * Stand-in for the Unity engine (UnityEngine, UnityEngine.UI, UnityEngine.AI): only the members the
  * mod, the example and the tests call. Objects, components and the transform hierarchy behave as in
  * Unity (destroyed objects compare equal to null, AddComponent runs Awake); the math is real, handed
- * on to System.Numerics. Nothing is drawn: Camera.Render records the names of the renderers it would
- * draw on its target texture, and GUI records each call of the frame. Frame.Step is the engine's own
- * loop: time, Update, coroutines, then OnGUI.
+ * on to System.Numerics. Nothing is drawn: Camera.Render records on its target texture the meshes it
+ * would draw, and GUI records each call of the frame. Frame.Step is the engine's own loop: time,
+ * Update, coroutines, then OnGUI.
  */
 using System;
 using System.Collections;
@@ -358,7 +358,7 @@ namespace UnityEngine
     public sealed class RenderTexture : Texture
     {
         public readonly int width, height;
-        /// <summary>What the last Render into it drew: the names of the renderers it saw.</summary>
+        /// <summary>What the last Render into it drew: the names of the meshes it saw.</summary>
         public readonly List<string> Drawn = new List<string>();
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
         public bool Create() => true;
@@ -384,7 +384,7 @@ namespace UnityEngine
     {
         public bool enabled = true;
         public Material[] sharedMaterials = new Material[0];
-        protected virtual Mesh Shape => GetComponent<MeshFilter>()?.sharedMesh;
+        internal virtual Mesh Shape => GetComponent<MeshFilter>()?.sharedMesh;
 
         /// <summary>The world box around the mesh's own bounds.</summary>
         public Bounds bounds
@@ -411,7 +411,7 @@ namespace UnityEngine
     public sealed class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh;
-        protected override Mesh Shape => sharedMesh;
+        internal override Mesh Shape => sharedMesh;
 
         /// <summary>Copies the shared mesh, scaled by the renderer's scale when asked to.</summary>
         public void BakeMesh(Mesh mesh, bool useScale)
@@ -451,13 +451,13 @@ namespace UnityEngine
             return new Vector3(0.5f + local.x / (half * aspect) * 0.5f, 0.5f + local.y / half * 0.5f, local.z);
         }
 
-        /// <summary>Draws nothing: notes on the target texture each enabled renderer on its culling layers.</summary>
+        /// <summary>Draws nothing: notes on the target texture the mesh of each enabled renderer on its culling layers.</summary>
         public void Render()
         {
             if (targetTexture == null) return;
             targetTexture.Drawn.Clear();
             targetTexture.Drawn.AddRange(FindObjectsOfType<Renderer>()
-                .Where(r => r.enabled && (cullingMask & (1 << r.gameObject.layer)) != 0).Select(r => r.name));
+                .Where(r => r.enabled && (cullingMask & (1 << r.gameObject.layer)) != 0).Select(r => r.Shape?.name));
         }
     }
 

@@ -15,16 +15,12 @@ public class HudTests
 {
     public HudTests() => World.Load();
 
-    static readonly Player Host = new Player(1), Client = new Player(2);
-
-    static void JoinAs(Player me) => (PhotonNetwork.InRoom, PhotonNetwork.MasterClient, PhotonNetwork.LocalPlayer) = (true, Host, me);
-
     /// <summary>Another player raises the HUD's message; it then arrives at this client.</summary>
     static void Receive(int fromActor, object payload)
     {
         PhotonNetwork.LocalPlayer = new Player(fromActor);
         new NetworkedEvent("SpawnMenu Hp", _ => { }).RaiseEvent(payload, NetworkingEvents.RaiseOthers, default);
-        PhotonNetwork.LocalPlayer = Client;
+        PhotonNetwork.LocalPlayer = World.Client;
         NetworkedEvent.Deliver();
     }
 
@@ -45,7 +41,7 @@ public class HudTests
         Assert.Equal(new[] { "200/200", "300/300" }, World.Texts());
         Assert.True(BarWidth("200/200") > BarWidth("300/300"));
 
-        JoinAs(Client);
+        World.JoinAs(World.Client);
         Frame.Step();
         Assert.Equal(new[] { "~200/200", "~300/300" }, World.Texts());
     }
@@ -54,7 +50,7 @@ public class HudTests
     public void TheHostShowsHurtAndHealAndSendsTheResultToTheOthers()
     {
         var enemy = World.Enemy("Enemy - Slow", new Vector3(0f, 0f, 10f), viewId: 5);
-        JoinAs(Host);
+        World.JoinAs(World.Host);
         World.Second();
         enemy.Hurt(30, Vector3.up);
         Frame.Step();
@@ -63,7 +59,7 @@ public class HudTests
         Frame.Step();
         Assert.Contains("+10", World.Texts());
 
-        PhotonNetwork.LocalPlayer = Client;
+        PhotonNetwork.LocalPlayer = World.Client;
         NetworkedEvent.Deliver();
         Frame.Step();
         Assert.Contains("180/200", World.Texts()); // the host's HP, not an estimate
@@ -73,7 +69,7 @@ public class HudTests
     public void AClientEstimatesFromSeenHitsUntilTheMasterSpeaksAndForgetsOnSpawn()
     {
         var enemy = World.Enemy("Enemy - Slow", new Vector3(0f, 0f, 10f), viewId: 5);
-        JoinAs(Client);
+        World.JoinAs(World.Client);
         World.Second();
         enemy.HurtRPC(40, Vector3.up);
         Frame.Step();
@@ -147,7 +143,7 @@ public class HudTests
     public void AClientDropsAMessageFromANonMasterOrTooShort()
     {
         World.Enemy("Enemy - Slow", new Vector3(0f, 0f, 10f), viewId: 5);
-        JoinAs(Client);
+        World.JoinAs(World.Client);
         World.Second();
         Receive(3, new[] { 5, 10, 120, 200 });
         Receive(1, new[] { 5, 10, 120 });

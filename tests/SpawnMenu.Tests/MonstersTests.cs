@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using HarmonyLib;
 using Photon.Pun;
-using Photon.Realtime;
 using REPOLib.Modules;
 using UnityEngine;
 using Xunit;
@@ -20,14 +19,6 @@ public class MonstersTests
     public MonstersTests() { World.Load(); Console.SetOut(_log); }
 
     static int Hp(EnemyHealth eh) => AccessTools.FieldRefAccess<EnemyHealth, int>("healthCurrent")(eh);
-
-    /// <summary>This process is the client (actor 2) of a room whose host is actor 1.</summary>
-    static Player JoinAsClient()
-    {
-        var host = new Player(1);
-        (PhotonNetwork.InRoom, PhotonNetwork.MasterClient, PhotonNetwork.LocalPlayer) = (true, host, new Player(2));
-        return host;
-    }
 
     [Fact]
     public void ListHasEachSpawnedActiveMonsterOnceNamedWithItsViewIdNearestFirst()
@@ -83,19 +74,19 @@ public class MonstersTests
     public void AClientsRequestIsDoneByTheHostOnlyWhenItAllowsClients()
     {
         var slow = World.Enemy("Enemy - Slow", new Vector3(0f, 0f, 10f), viewId: 11);
-        var host = JoinAsClient();
+        World.JoinAs(World.Client);
         var target = Monsters.List()[0];
 
         Monsters.Request(Monsters.Action.Kill, target);
         Assert.Equal(200, Hp(slow)); // a client does nothing itself
-        PhotonNetwork.LocalPlayer = host;
+        PhotonNetwork.LocalPlayer = World.Host;
         NetworkedEvent.Deliver();
         Assert.Equal(200, Hp(slow)); // the host does not allow clients
 
         Plugin.AllowClients.Value = true;
-        PhotonNetwork.LocalPlayer = new Player(2);
+        PhotonNetwork.LocalPlayer = World.Client;
         Monsters.Request(Monsters.Action.Kill, target);
-        PhotonNetwork.LocalPlayer = host;
+        PhotonNetwork.LocalPlayer = World.Host;
         NetworkedEvent.Deliver();
         Assert.Equal(0, Hp(slow));
         Assert.Contains("Monster Kill: 1/1", _log.ToString());
@@ -106,12 +97,12 @@ public class MonstersTests
     {
         var slow = World.Enemy("Enemy - Slow", new Vector3(0f, 0f, 10f));
         Plugin.AllowClients.Value = true;
-        var host = JoinAsClient();
+        World.JoinAs(World.Client);
 
         Monsters.Request(Monsters.Action.Kill, Monsters.List()[0]);
         Assert.Contains("Slow has no network id", _log.ToString());
         Monsters.Request(Monsters.Action.Kill, new Monsters.Info { Name = "Elsewhere", ViewId = 99 });
-        PhotonNetwork.LocalPlayer = host;
+        PhotonNetwork.LocalPlayer = World.Host;
         NetworkedEvent.Deliver();
 
         Assert.Equal(200, Hp(slow));

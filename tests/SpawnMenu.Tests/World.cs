@@ -5,6 +5,7 @@
  * in single player.
  */
 using System.IO;
+using System.Linq;
 using BepInEx;
 using Photon.Pun;
 using Photon.Realtime;
@@ -22,6 +23,7 @@ static class World
     /// <summary>The settings as the plugin read them, put back before each test.</summary>
     public static (bool AllowClients, bool HealthBars, bool DamageNumbers) Read;
     public static GameObject Player;
+    public static readonly Player Host = new Player(1), Client = new Player(2);
 
     public static void Load()
     {
@@ -39,7 +41,7 @@ static class World
         Frame.Reset();
         NetworkedEvent.Deliver(); // nothing left over from the last test reaches this one
         PhotonNetwork.InRoom = false;
-        PhotonNetwork.LocalPlayer = new Player(1);
+        PhotonNetwork.LocalPlayer = Host;
         PhotonNetwork.MasterClient = null;
         Items.AllItems.Clear();
         Valuables.AllValuables.Clear();
@@ -57,6 +59,9 @@ static class World
         Player.AddComponent<PlayerHealth>();
         Player.AddComponent<PlayerAvatar>();
     }
+
+    /// <summary>This process joins a room whose master client is Host (actor 1), as the given player.</summary>
+    public static void JoinAs(Player me) => (PhotonNetwork.InRoom, PhotonNetwork.MasterClient, PhotonNetwork.LocalPlayer) = (true, Host, me);
 
     /// <summary>A spawned enemy as the game makes one: a parent, and below it the enemy with its health, view and body.</summary>
     public static EnemyHealth Enemy(string name, Vector3 at, int viewId = 0, int health = 200)
@@ -88,6 +93,5 @@ static class World
 
     /// <summary>The texts the HUD drew on the last frame, shadows left out.</summary>
     public static string[] Texts() =>
-        System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-            System.Linq.Enumerable.Where(GUI.Drawn, d => d.Text != null && d.Color.r + d.Color.g + d.Color.b > 0f), d => d.Text));
+        GUI.Drawn.Where(d => d.Text != null && d.Color.r + d.Color.g + d.Color.b > 0f).Select(d => d.Text).ToArray();
 }

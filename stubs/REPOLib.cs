@@ -59,8 +59,7 @@ namespace REPOLib.Modules
             Queue.Clear();
             foreach (var (name, content, sender, receivers) in messages)
             {
-                bool reaches = receivers == ReceiverGroup.All
-                    || receivers == ReceiverGroup.MasterClient && PhotonNetwork.IsMasterClient
+                bool reaches = receivers == ReceiverGroup.MasterClient && PhotonNetwork.IsMasterClient
                     || receivers == ReceiverGroup.Others && PhotonNetwork.LocalPlayer.ActorNumber != sender;
                 if (!reaches) continue;
                 foreach (var e in Registered.Where(e => e.Name == name))

@@ -24,7 +24,7 @@ public static class SemiFunc
     public static bool IsMasterClient() => PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient;
 }
 
-/// <summary>A prefab named by path, loaded on demand; valid while its prefab exists.</summary>
+/// <summary>A prefab known by its name; valid while the prefab exists.</summary>
 public sealed class PrefabRef
 {
     readonly GameObject _prefab;

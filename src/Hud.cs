@@ -146,6 +146,7 @@ namespace SpawnMenu
             // Payloads that are not an int array of at least four entries are dropped.
             if (e.CustomData is not int[] a || a.Length < 4) return;
             if (PhotonNetwork.MasterClient == null || e.Sender != PhotonNetwork.MasterClient.ActorNumber) return;
+            bool first = !_hostSends;
             _hostSends = true;
             // a[2] is the host's HP after the change; a[3], the maximum, is not read here.
             ClientHp[a[0]] = a[2];
@@ -154,8 +155,9 @@ namespace SpawnMenu
             EnemyHealth eh = pv != null
                 ? pv.GetComponent<EnemyHealth>() ?? pv.GetComponentInChildren<EnemyHealth>()
                 : null;
-            // a[1] is the host's change, so healing arrives negative and shows as "+".
-            if (eh != null) AddEnemyPopup(eh, a[1]);
+            // a[1] is the host's change, so healing arrives negative and shows as "+". The first
+            // hit's HurtRPC arrives before this message and already showed it.
+            if (eh != null && !(first && a[1] > 0)) AddEnemyPopup(eh, a[1]);
         }
 
         /// <summary>

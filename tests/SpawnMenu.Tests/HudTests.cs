@@ -75,13 +75,13 @@ public class HudTests
         Frame.Step();
         Assert.Equal(new[] { "~160/200", "-40" }, World.Texts());
 
-        Receive(1, new[] { 5, 10, 120, 200 });
+        Receive(1, new[] { 5, 40, 160, 200 }); // the host's message for that same hit
         Frame.Step();
-        Assert.Contains("120/200", World.Texts());
-        Assert.Contains("-10", World.Texts());
+        Assert.Equal(new[] { "160/200", "-40" }, World.Texts()); // shown once
         enemy.HurtRPC(40, Vector3.up); // no longer counted now that the host sends
+        Receive(1, new[] { 5, 40, 120, 200 });
         Frame.Step();
-        Assert.Contains("120/200", World.Texts());
+        Assert.Equal(new[] { "120/200", "-40", "-40" }, World.Texts());
 
         enemy.DeathRPC();
         Frame.Step();

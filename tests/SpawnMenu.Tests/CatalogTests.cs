@@ -1,5 +1,5 @@
 /*
- * Jobs 2 to 7, the catalog: each category built from REPOLib's registries and the game's managers as
+ * The catalog: each category built from REPOLib's registries and the game's managers as
  * the game fills them, the cache, and the Find methods; then the shop's pricing rules.
  */
 using System.Collections.Generic;

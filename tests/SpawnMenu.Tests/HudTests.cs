@@ -1,5 +1,5 @@
 /*
- * Jobs 13 to 16, the HUD as the plugin runs it: health bars, enemy numbers on the host and on
+ * The HUD as the plugin runs it: health bars, enemy numbers on the host and on
  * clients, player and valuable numbers, and when nothing is drawn; then the rules those rest on.
  */
 using System.Linq;

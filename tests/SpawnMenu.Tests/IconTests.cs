@@ -1,5 +1,5 @@
 /*
- * Job 8, the icons, on the plugin's coroutine: a row's prefab drawn into its own texture, what is
+ * The icons, on the plugin's coroutine: a row's prefab drawn into its own texture, what is
  * left out or hidden, and the background preload behind on-screen requests.
  */
 using System.Linq;

@@ -1,5 +1,5 @@
 /*
- * Jobs 9 to 12, the monsters: listed nearest first, killed or moved on the host, and asked of the
+ * The monsters: listed nearest first, killed or moved on the host, and asked of the
  * host by a client through the plugin's network event; then the branches those rest on.
  */
 using System;

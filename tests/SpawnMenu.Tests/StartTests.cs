@@ -1,5 +1,5 @@
 /*
- * Job 1, the start: BepInEx loads the plugin, which reads its settings and sets the HUD going.
+ * The start: BepInEx loads the plugin, which reads its settings and sets the HUD going.
  */
 using UnityEngine;
 using Xunit;

@@ -218,7 +218,7 @@ public static class Catalog
                 }
             }
         }
-        return src.Where(v => v != null)!;
+        return src.Where(v => v != null);
     }
 
     static IEnumerable<EnemySetup> AllEnemies()
@@ -235,7 +235,7 @@ public static class Catalog
                 if (list != null) src = src.Concat(list);
             }
         }
-        return src.Where(e => e != null)!.GroupBy(e => e.name).Select(g => g.First());
+        return src.Where(e => e != null).GroupBy(e => e.name).Select(g => g.First());
     }
 
     /// <summary>
@@ -316,7 +316,7 @@ public static class Catalog
             return setup.spawnObjects?
                 .Where(p => p != null && p.IsValid())
                 .Select(p => p.Prefab)
-                .Where(g => g != null)!
+                .Where(g => g != null)
                 // Server-only prefabs are Headless — rank them last but keep them
                 // (enemies whose visuals live on children still need a prefab to spawn).
                 .OrderByDescending(g => g!.GetComponentsInChildren<Renderer>(true).Length)

@@ -279,7 +279,7 @@ public static class IconRenderer
         if (n.Contains("shadow") || n.Contains("decal") || n.Contains("cookie") ||
             n.Contains("debug") || n.Contains("hurt")) return true;
 
-        var mesh = (r is SkinnedMeshRenderer sk ? sk.sharedMesh : r.GetComponent<MeshFilter>()?.sharedMesh);
+        var mesh = r is SkinnedMeshRenderer sk ? sk.sharedMesh : r.GetComponent<MeshFilter>()?.sharedMesh;
         string mn = mesh != null ? mesh.name : "";
         if (mn == "Quad" || mn == "Plane") return true; // a picture, not a model
 

@@ -27,8 +27,7 @@ public sealed class Plugin : BaseUnityPlugin
         // Both start off, as Hud's own defaults do.
         Hud.HealthBars = Config.Bind("Hud", "HealthBars", false, "Health bars over enemies").Value;
         Hud.DamageNumbers = Config.Bind("Hud", "DamageNumbers", false, "Damage and heal numbers").Value;
-        var harmony = new Harmony("SpawnMenu");
-        Hud.Init(harmony);
+        Hud.Init(new Harmony("SpawnMenu"));
         Monsters.Init();
     }
 

@@ -253,7 +253,7 @@ public static class Catalog
     {
         // A negative min is the -1 "unknown" result of the price helpers.
         if (min < 0f) return "";
-        // The unit is chosen from max, so both ends share it. Traced: 500..1500 gives "$0.5-1.5K",
+        // The unit is chosen from max, so both ends share it: 500..1500 gives "$0.5-1.5K",
         // 100..300 gives "$100-300", and 2000..2000 gives "$2K".
         bool k = max >= 1000f;
         string Fmt(float v) => k ? (v / 1000f).ToString("0.#") : v.ToString("0");

@@ -227,10 +227,10 @@ public static class Catalog
         IEnumerable<EnemySetup> src = REPOLib.Modules.Enemies.AllEnemies;
         // REPOLib wraps enemies in groups; vanilla enemies and some modded ones also live in
         // EnemyDirector's three difficulty lists. Concat them in and dedup.
-        var diffDir = EnemyDirector.instance;
-        if (diffDir != null)
+        var director = EnemyDirector.instance;
+        if (director != null)
         {
-            foreach (var list in new[] { diffDir.enemiesDifficulty1, diffDir.enemiesDifficulty2, diffDir.enemiesDifficulty3 })
+            foreach (var list in new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 })
             {
                 if (list != null) src = src.Concat(list);
             }

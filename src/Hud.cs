@@ -174,9 +174,9 @@ namespace SpawnMenu
                 if (!any) { b = r.bounds; any = true; } else b.Encapsulate(r.bounds);
             }
             if (any && b.size.y < 12f) return new Vector3(b.center.x, b.max.y + 0.35f, b.center.z);
-            Enemy ene = t.Health.GetComponent<Enemy>();
-            Vector3 c = ene != null && ene.CenterTransform != null
-                ? ene.CenterTransform.position : t.Health.transform.position;
+            Enemy enemy = t.Health.GetComponent<Enemy>();
+            Vector3 c = enemy != null && enemy.CenterTransform != null
+                ? enemy.CenterTransform.position : t.Health.transform.position;
             return c + Vector3.up * 1.2f;
         }
 
